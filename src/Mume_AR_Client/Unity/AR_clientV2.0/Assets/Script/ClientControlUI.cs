@@ -375,7 +375,7 @@ namespace MascotGirlClient
                 var info = new StringInfo(message_);
                 int diff = info.LengthInTextElements - messageViewCount_;
                 float rest = messageEndTime_ - (Time.time - messageStartTime_);
-                int viewCount = (int)(Time.deltaTime * diff / rest);
+                int viewCount = (int)(diff - info.LengthInTextElements * rest / messageEndTime_);
                 if (rest < 0)
                 {
                     messageViewCount_ = info.LengthInTextElements;
@@ -444,6 +444,13 @@ namespace MascotGirlClient
 
             Reconnect.CanConnect = false;
             SceneManager.LoadScene("ReadQRCode");
+        }
+
+        public static string GetSavedHttpUrl()
+        {
+            string httpUrl = PlayerPrefs.GetString("mascotgirl_httpUrl", HTTP_URL_DEFAULT);
+            httpUrl = string.IsNullOrEmpty(httpUrl) ? HTTP_URL_DEFAULT : httpUrl;
+            return httpUrl[httpUrl.Length - 1] == '/' ? httpUrl.Remove(httpUrl.Length - 1) : httpUrl;
         }
 
         private void OnDestroy()
