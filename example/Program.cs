@@ -26,8 +26,7 @@ public static class Program
         {
             if (line.IsCompleted)
             {
-                Player.Quitting = line.Result == null;
-                Command(line.Result ?? "");
+                Command(line.Result ?? "esc");
                 line = Task.Run(Console.ReadLine);
             }
             Player.Frame();

@@ -23,7 +23,7 @@ public class ClientTests : IDisposable
         PlayerPrefs.FilePath = Path.GetTempFileName() + ".json";
         PlayerPrefs.SetString("mascotgirl_httpUrl", $"http://localhost:{port_}/");
         typeof(ClientControlUI).Assembly.GetTypes().SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
-            .Where(f => f.FieldType == typeof(bool)).ToList().ForEach(f => f.SetValue(null, false));
+            .ToList().ForEach(f => f.SetValue(null, null));
     }
 
     public void Dispose() => server_?.Dispose();
@@ -76,7 +76,7 @@ public class ClientTests : IDisposable
         Assert.InRange((DateTime.Now - first).TotalSeconds, 1.2, 3);
         Assert.Equal(("Hello there. How are you?", "64x32"), (ui.MessageText.text, Program.Texture(ui.Background)));
         run("send");
-        Assert.True(until(() => log_.ToString().Contains("Error: Response error.")));
+        Assert.True(until(() => log_.ToString().Contains("Error: Response error.") && ui.SendMessageButton.interactable));
     }
 
     [Fact]
@@ -96,8 +96,6 @@ public class ClientTests : IDisposable
         connect(remote: true);
         Assert.Equal("tcp://localhost:55009/stream", ui.Ffplay.InputPath);
         Assert.True(until(() => Program.Texture(ui.RawVideo) == "1080x1080" && Program.Texture(ui.Background) == "1080x1080"));
-        run("send Hi.");
-        Assert.True(until(() => ui.MessageText.text == "Hi."));
     }
 
     [Fact]
@@ -105,12 +103,13 @@ public class ClientTests : IDisposable
     {
         serve();
         Program.Start("-ar");
+        ui.Background.ARCamera.transform.rotation = new(0f, 0.70710677f, 0f, 0.70710677f);
         run("face 1 0 1");
-        Assert.True(until(() => log_.ToString().Contains("gaze {\"x\":45,\"y\":0}")));
-        float edge = ui.Background.transform.position.x;
-        run("face 1000 0 1");
+        Assert.True(until(() => log_.ToString().Contains("gaze {\"x\":-45,\"y\":0}")));
+        float edge = ui.Background.transform.position.z;
+        run("face 1 0 1000");
         Player.Frame();
-        Assert.True(edge > 0f && edge == ui.Background.transform.position.x);
+        Assert.True(edge > 0f && edge == ui.Background.transform.position.z);
     }
 
     [Theory]

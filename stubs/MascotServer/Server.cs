@@ -111,7 +111,7 @@ public class Server : IDisposable
     {
         sentences_ = message.Split(". ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         given_ = 0;
-        voiceEnd_ = (speaking ? voiceEnd_ : DateTime.Now).AddSeconds(message.Trim().Length * SECONDS_PER_LETTER);
+        voiceEnd_ = DateTime.Now.AddSeconds(message.Trim().Length * SECONDS_PER_LETTER);
         return sentences_.Length > 0;
     }
 
@@ -139,8 +139,8 @@ public class Server : IDisposable
         byte[] frame = new byte[512 * 512 * 4];
         for (int i = 0; i < frame.Length; i++)
         {
-            int x = i / 4 % 512 - 256, y = i / 2048 - 200;
-            frame[i] = x * x + y * y < 10000 || (Math.Abs(x) < 90 && y > 110) ? (byte)255 : (byte)0;
+            int x = i / 4 % 512 - 256, y = i / 2048 - 256;
+            frame[i] = x * x + y * y < 40000 ? (byte)255 : (byte)0;
         }
         stream.Write(frame);
         Thread.Sleep(100);

@@ -127,6 +127,7 @@ public class Transform : Component
     public Vector3 position;
     public N.Quaternion rotation = N.Quaternion.Identity;
     public Vector3 localScale;
+    public Vector3 InverseTransformDirection(Vector3 direction) => N.Quaternion.Inverse(rotation) * direction;
 }
 
 public class Camera : Behaviour
@@ -158,10 +159,13 @@ public class Texture : Object
     }
 }
 
+public enum TextureFormat { RGBA32 }
+
 public class Texture2D : Texture
 {
-    public Texture2D(int width, int height) : base(width, height) { }
+    public Texture2D(int width, int height, TextureFormat textureFormat = default, bool mipChain = true) : base(width, height) { }
     public void LoadRawTextureData(byte[] data) => Data = data;
+    public void Apply() { }
 }
 
 public class RenderTexture : Texture

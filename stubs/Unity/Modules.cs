@@ -1,4 +1,4 @@
-// Stand-in for Unity's modules, TextMeshPro and the maker's FfmpegUnity, uAnime4K and UnityCommandLineParser.
+// Stand-in for Unity's modules, TextMeshPro and the maker's Unity packages.
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -29,7 +29,6 @@ namespace UnityEngine.Networking
 
         static HttpClient client_ = new();
         HttpRequestMessage message_;
-        string contentType_;
         public UploadHandlerRaw uploadHandler;
         public DownloadHandler downloadHandler;
         public Result result;
@@ -37,7 +36,7 @@ namespace UnityEngine.Networking
         public string error;
 
         public UnityWebRequest(string url, string method) => message_ = new(new HttpMethod(method), url);
-        public void SetRequestHeader(string name, string value) => contentType_ = name == "Content-Type" ? value : contentType_;
+        public void SetRequestHeader(string name, string value) { }
         public AsyncOperation SendWebRequest() => new(send());
         public void Dispose() { }
 
@@ -45,7 +44,7 @@ namespace UnityEngine.Networking
         {
             try
             {
-                message_.Content = uploadHandler == null ? null : new ByteArrayContent(uploadHandler.data) { Headers = { { "Content-Type", contentType_ } } };
+                message_.Content = uploadHandler == null ? null : new ByteArrayContent(uploadHandler.data);
                 using HttpResponseMessage response = await client_.SendAsync(message_);
                 (responseCode, error) = ((long)response.StatusCode, response.ReasonPhrase);
                 result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;

@@ -84,7 +84,7 @@ namespace MascotGirlClient
             {
                 return;
             }
-            Vector3 v = ARCamera.transform.rotation * (face.transform.position - ARCamera.transform.position);
+            Vector3 v = ARCamera.transform.InverseTransformDirection(face.transform.position - ARCamera.transform.position);
 
             Vector3 vy = new Vector3(0f, v.y, v.z);
             float angley = Vector3.SignedAngle(Vector3.forward, vy, Vector3.left);

@@ -254,12 +254,14 @@ namespace MascotGirlClient
                     request.result == UnityWebRequest.Result.ProtocolError)
                 {
                     Debug.LogError(request.error);
+                    changeInteractables(true);
                     yield break;
                 }
                 var responseData = JsonUtility.FromJson<SendMessageResponse>(request.downloadHandler.text);
                 if (!responseData.success)
                 {
                     Debug.LogError("Response error.");
+                    changeInteractables(true);
                     yield break;
                 }
             }
@@ -276,6 +278,7 @@ namespace MascotGirlClient
                         request.result == UnityWebRequest.Result.ProtocolError)
                     {
                         Debug.LogError(request.error);
+                        changeInteractables(true);
                         yield break;
                     }
                     var responseData = JsonUtility.FromJson<RecvMessageResponse>(request.downloadHandler.text);

@@ -27,7 +27,7 @@ public class GazeFace : MonoBehaviour
             Face face = Face.Instance;
             if (face != null)
             {
-                Vector3 v = ARCamera.transform.rotation * (face.transform.position - ARCamera.transform.position);
+                Vector3 v = ARCamera.transform.InverseTransformDirection(face.transform.position - ARCamera.transform.position);
                 Vector2 gaze = new Vector2(Vector3.SignedAngle(Vector3.forward, new Vector3(v.x, 0f, v.z), Vector3.up),
                     Vector3.SignedAngle(Vector3.forward, new Vector3(0f, v.y, v.z), Vector3.left));
                 using (UnityWebRequest request = new UnityWebRequest($"{ClientControlUI.GetSavedHttpUrl()}/gaze", "POST"))

@@ -20,7 +20,7 @@ public class RawVideoViewer : MonoBehaviour
     public void StartView()
     {
         IsRunning = true;
-        texture_ = new Texture2D(Width, Height);
+        texture_ = new Texture2D(Width, Height, TextureFormat.RGBA32, false);
         new Thread(readThread) { IsBackground = true }.Start();
     }
 
@@ -52,6 +52,7 @@ public class RawVideoViewer : MonoBehaviour
         if (frame != null)
         {
             texture_.LoadRawTextureData(frame);
+            texture_.Apply();
             GetComponent<Renderer>().material.mainTexture = texture_;
         }
     }
