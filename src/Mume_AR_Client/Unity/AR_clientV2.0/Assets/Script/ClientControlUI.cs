@@ -15,7 +15,7 @@ namespace MascotGirlClient
     public class ClientControlUI : MonoBehaviour
     {
         public const string HTTP_URL_DEFAULT = "http://localhost:55007";
-        public string HttpUrl = "http://localhost:55007";
+        public string HttpUrl = HTTP_URL_DEFAULT;
 
         public GameObject ControlParent;
         public Button ConnectButton;
@@ -210,8 +210,7 @@ namespace MascotGirlClient
                     else
                     {
                         string ip = httpUrl.Replace("http://", "").Replace("https://", "").Split('/')[0].Split(':')[0];
-                        string url = responseData.protocol + "://" + ip + ":" + responseData.port + responseData.url;
-                        Ffplay.InputPath = url;
+                        Ffplay.InputPath = responseData.protocol + "://" + ip + ":" + responseData.port + responseData.url;
                     }
                     Ffplay.Play();
                 }
@@ -266,9 +265,9 @@ namespace MascotGirlClient
                 }
             }
 
-            bool finished_ = false;
+            bool finished = false;
             bool first = true;
-            while (!finished_)
+            while (!finished)
             {
                 using (UnityWebRequest request = new UnityWebRequest($"{httpUrl}/recv_message", "GET"))
                 {
@@ -297,7 +296,7 @@ namespace MascotGirlClient
                         message_ = responseData.message;
                         if (!isLocal_)
                         {
-                            FfmpegUnity.FfplayAudio audio = FindObjectOfType<FfmpegUnity.FfplayAudio>();
+                            FfplayAudio audio = FindObjectOfType<FfplayAudio>();
                             if (audio.GetComponent<ClientControlCheckAudio>() == null)
                             {
                                 audio.gameObject.AddComponent<ClientControlCheckAudio>().ControlUI = this;
@@ -311,9 +310,9 @@ namespace MascotGirlClient
                             }
                         }
                     }
-                    finished_ = responseData.finished;
+                    finished = responseData.finished;
 
-                    if (!finished_)
+                    if (!finished)
                     {
                         yield return new WaitForSecondsRealtime(0.05f);
                     }
