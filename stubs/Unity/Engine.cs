@@ -200,6 +200,7 @@ public record struct Vector3(float x, float y, float z)
     public static Vector3 forward => new(0f, 0f, 1f);
     public static Vector3 left => new(-1f, 0f, 0f);
     public static Vector3 up => new(0f, 1f, 0f);
+    public static Vector3 one => new(1f, 1f, 1f);
     public float magnitude => n(this).Length();
     static N.Vector3 n(Vector3 v) => new N.Vector3(v.x, v.y, v.z);
     static Vector3 u(N.Vector3 v) => new(v.X, v.Y, v.Z);

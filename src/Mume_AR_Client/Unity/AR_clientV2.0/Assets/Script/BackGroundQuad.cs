@@ -77,7 +77,7 @@ namespace MascotGirlClient
         {
             baseScale_ = (Mathf.Tan(ARCamera.fieldOfView * Mathf.Deg2Rad * 0.5f) *
                 (transform.position - ARCamera.transform.position).magnitude * 2f);
-            transform.localScale = baseScale_ * Scale * new Vector3(1f, 1f, 1f);
+            transform.localScale = baseScale_ * Scale * Vector3.one;
 
             Face face = Face.Instance;
             if (face == null || PlayerPrefs.GetInt("mascotgirl_enableAR", 1) == 0)

@@ -10,7 +10,7 @@ namespace MascotGirlClient
         {
             float variableSizeIn1m = (Mathf.Tan(ARCamera.fieldOfView * Mathf.Deg2Rad * 0.5f) *
                 (transform.position - ARCamera.transform.position).magnitude * 2f);
-            transform.localScale = variableSizeIn1m * new Vector3(1f, 1f, 1f);
+            transform.localScale = variableSizeIn1m * Vector3.one;
         }
     }
 }
